@@ -113,9 +113,9 @@ namespace GalleRex
 
             try
             {
-                // Late binding om compile-dependency met Excel COM uit te sluiten
-                Type excelType = Type.GetTypeFromProgID("Excel.Application");
-                excelApp = Activator.CreateInstance(excelType);
+                // Late binding om compile-dependency met Excel COM uit te sluiten; onder Mono maakt
+                // CreateObject de klasse met ProgId "Excel.Application" (stubs/).
+                excelApp = Microsoft.VisualBasic.Interaction.CreateObject("Excel.Application");
                 excelApp.Visible = false;
                 excelApp.DisplayAlerts = false;
 
@@ -251,11 +251,11 @@ namespace GalleRex
             finally
             {
                 // Opruimen van Excel COM objecten
-                if (wb != null) { wb.Close(false); System.Runtime.InteropServices.Marshal.ReleaseComObject(wb); }
-                // Quit ends the hidden application instance, and releasing the COM references
-                // followed by a forced collection and finalizer pass drops the runtime's remaining
-                // hold on it.
-                if (excelApp != null) { excelApp.Quit(); System.Runtime.InteropServices.Marshal.ReleaseComObject(excelApp); }
+                if (wb != null) { wb.Close(false); if (System.Runtime.InteropServices.Marshal.IsComObject(wb)) System.Runtime.InteropServices.Marshal.ReleaseComObject(wb); }
+                // Quit ends the hidden application instance, and releasing the COM references (real
+                // COM objects only) followed by a forced collection and finalizer pass drops the
+                // runtime's remaining hold on it.
+                if (excelApp != null) { excelApp.Quit(); if (System.Runtime.InteropServices.Marshal.IsComObject(excelApp)) System.Runtime.InteropServices.Marshal.ReleaseComObject(excelApp); }
                 GC.Collect();
                 GC.WaitForPendingFinalizers();
             }
