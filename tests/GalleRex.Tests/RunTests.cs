@@ -35,7 +35,7 @@ namespace GalleRex.Tests
             book.Write(output);
         }
 
-        /// <summary>The output's first sheet as text, one string[] (animal, life number, code) per row after the titles.</summary>
+        /// <summary>The output's first sheet as text, "animal|life number|code" per row after the titles.</summary>
         private static List<string> ReadOutput(string path)
         {
             using var input = File.OpenRead(path);
