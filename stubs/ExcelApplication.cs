@@ -27,11 +27,8 @@ namespace Excel
                 wb.Book.GetCreationHelper().CreateFormulaEvaluator().EvaluateAll();
         }
 
-        public void Quit()
-        {
-            foreach (var wb in new List<Workbook>(Workbooks.Items))
-                wb.Close(false);
-        }
+        // Nothing runs in the background to end: workbooks are read into memory when opened.
+        public void Quit() { }
     }
 
     public class Workbooks
@@ -69,9 +66,9 @@ namespace Excel
                 Book.Write(stream);
         }
 
+        // Changes not saved before are dropped, whatever saveChanges says.
         public void Close(bool saveChanges)
         {
-            if (saveChanges) Save();
             Book.Close();
             owner.Items.Remove(this);
         }
