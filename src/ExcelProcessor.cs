@@ -145,25 +145,18 @@ namespace GalleRex
 
                 foreach (var cow in cows)
                 {
-                    string dierLook = cow.DierNrRaw;
                     int? dierNum = null;
                     string finalDier = "";
 
-                    if (!string.IsNullOrEmpty(dierLook))
+                    if (!string.IsNullOrEmpty(cow.DierNrRaw))
                     {
                         // Leading dots are removed and the remaining digits parsed, so ".0123"
                         // yields the key 123 but is written as "0123".
-                        string dierClean = dierLook.TrimStart('.');
+                        string dierClean = cow.DierNrRaw.TrimStart('.');
                         string dierDigits = Regex.Replace(dierClean, @"\D", "");
-                        if (int.TryParse(dierDigits, out int tmpD))
-                        {
-                            dierNum = tmpD;
-                            finalDier = dierClean;
-                        }
-                        else
-                        {
-                            finalDier = dierClean;
-                        }
+                        if (int.TryParse(dierDigits, out int parsedDier))
+                            dierNum = parsedDier;
+                        finalDier = dierClean;
                     }
 
                     // When the animal cell is empty or holds no digits, its text is discarded and
@@ -177,7 +170,7 @@ namespace GalleRex
 
                     string currAAA = cow.Aaa;
                     string newAAA = currAAA;
-                    string formattedChange = null;
+                    string pdfCode = null;
 
                     // A second key, tried only when the animal number has no PDF entry.
                     int? levNum = GetWorkNumber(cow.Levensnummer);
@@ -185,23 +178,23 @@ namespace GalleRex
                     // Defensieve check: zijn de gevonden pdf waardes in de dictionary?
                     if (dierNum != null && pdfData.ContainsKey(dierNum.Value))
                     {
-                        formattedChange = pdfData[dierNum.Value];
+                        pdfCode = pdfData[dierNum.Value];
                         // A warning is recorded only when the list already held a different,
                         // non-empty code; updateCount counts every PDF match, even one equal to
                         // the current code.
-                        if (!string.IsNullOrEmpty(currAAA) && currAAA != formattedChange)
-                            warnings.Add($"Dier {finalDier}: van {currAAA} naar {formattedChange}");
+                        if (!string.IsNullOrEmpty(currAAA) && currAAA != pdfCode)
+                            warnings.Add($"Dier {finalDier}: van {currAAA} naar {pdfCode}");
 
-                        newAAA = formattedChange;
+                        newAAA = pdfCode;
                         updateCount++;
                     }
                     else if (levNum != null && pdfData.ContainsKey(levNum.Value))
                     {
-                        formattedChange = pdfData[levNum.Value];
-                        if (!string.IsNullOrEmpty(currAAA) && currAAA != formattedChange)
-                            warnings.Add($"Dier {finalDier}: van {currAAA} naar {formattedChange}");
+                        pdfCode = pdfData[levNum.Value];
+                        if (!string.IsNullOrEmpty(currAAA) && currAAA != pdfCode)
+                            warnings.Add($"Dier {finalDier}: van {currAAA} naar {pdfCode}");
 
-                        newAAA = formattedChange;
+                        newAAA = pdfCode;
                         updateCount++;
                     }
 
